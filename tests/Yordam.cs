@@ -1,9 +1,13 @@
 /*
  * What the tests share: the addresses that Dasturga and Yangilanish read once are set before either
- * is first used, and UI runs a test on a thread of its own with a WinForms message loop pumped by
- * Kut until a condition holds.
+ * is first used. UI runs a test on the one UI thread that all tests share, since Mono's WinForms
+ * posts every synchronization context's work to the thread that first made one; Kut pumps its
+ * messages until a condition holds.
  */
 using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -16,9 +20,14 @@ using Xunit;
 namespace TORVOTRA.Tests {
   static class Yordam {
     public static readonly int ChekPort = BoshPort();
+    private static readonly BlockingCollection<Action> isler = new BlockingCollection<Action>();
 
     static Yordam() {
       Environment.SetEnvironmentVariable("TORVOTRA_CHEK_PORT", ChekPort.ToString());
+      Thread t = new Thread(delegate () { foreach (Action ish in isler.GetConsumingEnumerable()) ish(); });
+      t.IsBackground = true;
+      t.SetApartmentState(ApartmentState.STA);
+      t.Start();
     }
 
     public static int BoshPort() {
@@ -31,12 +40,14 @@ namespace TORVOTRA.Tests {
 
     public static void UI(Action ish) {
       Exception xato = null;
-      Thread t = new Thread(delegate () {
-        try { ish(); } catch (Exception ex) { xato = ex; }
-      });
-      t.SetApartmentState(ApartmentState.STA);
-      t.Start();
-      t.Join();
+      using (ManualResetEvent tugadi = new ManualResetEvent(false)) {
+        isler.Add(delegate {
+          try { ish(); } catch (Exception ex) { xato = ex; }
+          foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
+          tugadi.Set();
+        });
+        tugadi.WaitOne();
+      }
       if (xato != null) throw new Exception(xato.Message, xato);
     }
 
@@ -47,6 +58,36 @@ namespace TORVOTRA.Tests {
         Application.DoEvents();
         Thread.Sleep(20);
       }
+    }
+
+    public static string Papka() {
+      string p = Path.Combine(Path.GetTempPath(), "torvotra-test-" + Guid.NewGuid().ToString("N"));
+      Directory.CreateDirectory(p);
+      return p;
+    }
+
+    // Waits for the tray balloon with this title and returns its text.
+    public static string Balon(string sarlavha) {
+      Form b = null;
+      Kut(delegate {
+        b = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "BalloonWindow" &&
+          (string)f.GetType().GetProperty("Title", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(f) == sarlavha);
+        return b != null;
+      });
+      return b.Text;
+    }
+
+    // Answers the next modal window, a message box or a dialog, from inside its own message loop.
+    public static System.Windows.Forms.Timer Javob(Action<Form> ish) {
+      System.Windows.Forms.Timer t = new System.Windows.Forms.Timer { Interval = 100 };
+      t.Tick += delegate {
+        Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Modal && x.Visible);
+        if (f == null) return;
+        t.Stop();
+        ish(f);
+      };
+      t.Start();
+      return t;
     }
 
     public static T Ol<T>(object o, string maydon) {
