@@ -6,11 +6,13 @@
  */
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -92,6 +94,41 @@ namespace TORVOTRA.Tests {
 
     public static T Ol<T>(object o, string maydon) {
       return (T)o.GetType().GetField(maydon, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
+    }
+  }
+
+  // A local web server for the cashier pages and the update files: a path answers with its bytes
+  // or redirects, and any other path gets 404.
+  sealed class Sahifa : IDisposable {
+    public readonly Dictionary<string, byte[]> Fayllar = new Dictionary<string, byte[]>();
+    public readonly Dictionary<string, string> Yonalishlar = new Dictionary<string, string>();
+    public readonly string Manzil;
+    private readonly HttpListener tinglovchi = new HttpListener();
+
+    public Sahifa(int port) {
+      Manzil = "http://127.0.0.1:" + port + "/";
+      tinglovchi.Prefixes.Add(Manzil);
+      tinglovchi.Start();
+      new Thread(delegate () {
+        while (true) {
+          HttpListenerContext c;
+          try { c = tinglovchi.GetContext(); } catch (Exception) { return; }
+          byte[] b;
+          string yol = c.Request.Url.AbsolutePath, boshqa;
+          if (Yonalishlar.TryGetValue(yol, out boshqa)) c.Response.Redirect(boshqa);
+          else if (Fayllar.TryGetValue(yol, out b)) c.Response.OutputStream.Write(b, 0, b.Length);
+          else c.Response.StatusCode = 404;
+          c.Response.Close();
+        }
+      }) { IsBackground = true }.Start();
+    }
+
+    public string this[string yol] {
+      set { Fayllar[yol] = Encoding.UTF8.GetBytes(value); }
+    }
+
+    public void Dispose() {
+      tinglovchi.Close();
     }
   }
 }
