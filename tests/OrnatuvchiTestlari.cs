@@ -8,7 +8,7 @@ using Xunit;
 namespace TORVOTRA.Tests {
   public class OrnatuvchiTestlari {
     private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
-    private static readonly string Stub = Path.Combine(Bin, "stub");
+    internal static readonly string Stub = Path.Combine(Bin, "stub");
 
     // The PowerShell stand-in under the name Mono looks for on PATH, and MoveFileEx for LD_PRELOAD.
     static OrnatuvchiTestlari() {

@@ -1,8 +1,8 @@
 /*
  * What the tests share: the addresses that Dasturga and Yangilanish read once are set before either
- * is first used. UI runs a test on the one UI thread that all tests share, since Mono's WinForms
- * posts every synchronization context's work to the thread that first made one; Kut pumps its
- * messages until a condition holds.
+ * is first used, and the update server behind the latter runs for the whole run. UI runs a test on
+ * the one UI thread that all tests share, since Mono's WinForms posts every synchronization
+ * context's work to the thread that first made one; Kut pumps its messages until a condition holds.
  */
 using System;
 using System.Collections.Concurrent;
@@ -22,10 +22,12 @@ using Xunit;
 namespace TORVOTRA.Tests {
   static class Yordam {
     public static readonly int ChekPort = BoshPort();
+    public static readonly Sahifa Yangilanish = new Sahifa(BoshPort());
     private static readonly BlockingCollection<Action> isler = new BlockingCollection<Action>();
 
     static Yordam() {
       Environment.SetEnvironmentVariable("TORVOTRA_CHEK_PORT", ChekPort.ToString());
+      Environment.SetEnvironmentVariable("TORVOTRA_YANGILANISH", Yangilanish.Manzil + "yuklab/");
       Thread t = new Thread(delegate () { foreach (Action ish in isler.GetConsumingEnumerable()) ish(); });
       t.IsBackground = true;
       t.SetApartmentState(ApartmentState.STA);

@@ -18,7 +18,9 @@ namespace TORVOTRA {
     private static readonly string Papka = Path.Combine(
       Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
       "TORVOTRA", "Yangilanish");
-    private const string Manzil = "https://yangilanish.example/yuklab/";
+    // TORVOTRA_YANGILANISH, when set, replaces the built-in address of the update server.
+    private static readonly string Manzil =
+      Environment.GetEnvironmentVariable("TORVOTRA_YANGILANISH") ?? "https://yangilanish.example/yuklab/";
     private const int EngKattaPaket = 134217728; // 128 MiB
     private static HttpWebResponse Sora(string fayl) {
       HttpWebRequest so = (HttpWebRequest)WebRequest.Create(Manzil + fayl);
