@@ -1,5 +1,7 @@
+using System;
 using System.Drawing;
 using System.IO;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -49,8 +51,8 @@ namespace TORVOTRA.Tests {
           // Clicking that balloon opens the switch dialog.
           Form dialog = null;
           Yordam.Javob(f => { dialog = f; f.Close(); });
-          typeof(NotifyIcon).GetMethod("OnBalloonTipClicked", System.Reflection.BindingFlags.Instance |
-            System.Reflection.BindingFlags.NonPublic).Invoke(belgi, new object[] { System.EventArgs.Empty });
+          typeof(NotifyIcon).GetMethod("OnBalloonTipClicked", BindingFlags.Instance | BindingFlags.NonPublic)
+            .Invoke(belgi, new object[] { EventArgs.Empty });
           Yordam.Kut(() => dialog != null);
           Assert.IsType<TanlashOynasi>(dialog);
         }
@@ -107,6 +109,33 @@ namespace TORVOTRA.Tests {
           almashtir.PerformClick();
           Assert.StartsWith("POS-58 (58) endi kassa printeri.", Yordam.Balon("Yangi chek printeri ulandi"));
           Assert.Equal("Printer: POS-58 (58)", Qator(b, "printerQator").Text);
+        }
+      });
+    }
+  
+    // Korsat's order: a disconnected printer outranks a print error, which outranks the shop link.
+    [Fact]
+    public void HolatQoidalari() {
+      Yordam.UI(delegate {
+        using (Belgi b = new Belgi(false)) {
+          NotifyIcon belgi = Yordam.Ol<NotifyIcon>(b, "belgi");
+          // Shows a holat and tells whether the warning icon is up.
+          Func<bool, string, bool, bool> korsat = delegate (bool ulangan, string xato, bool dokon) {
+            typeof(Belgi).GetField("holat", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(b, Dasturga.Json(
+              "{\"printer\":{\"nom\":\"" + new string('P', 45) + "\",\"ulangan\":" + (ulangan ? "true" : "false") +
+              "},\"xato\":\"" + xato + "\",\"ulangan\":" + (dokon ? "true" : "false") + "}"));
+            typeof(Belgi).GetMethod("Korsat", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(b, null);
+            return belgi.Icon == Yordam.Ol<Icon>(b, "ogoh");
+          };
+          Assert.True(korsat(false, "qog'oz tugadi", true));
+          Assert.Equal("Holat: printer o'chiq yoki kabeli uzilgan", Qator(b, "holatQator").Text);
+          Assert.Equal("Printer: " + new string('P', 37) + "...", Qator(b, "printerQator").Text);
+          Assert.True(korsat(true, "qog'oz tugadi", false));
+          Assert.Equal("Holat: qog'oz tugadi", Qator(b, "holatQator").Text);
+          Assert.True(korsat(true, "", false));
+          Assert.Equal("TORVOTRA: do'konga ulanmagan: kassani oching", belgi.Text);
+          Assert.False(korsat(true, "", true));
+          Assert.False(Qator(b, "dokonQator").Visible);
         }
       });
     }

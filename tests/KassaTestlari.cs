@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.WinForms;
 using Xunit;
@@ -71,6 +72,23 @@ namespace TORVOTRA.Tests {
         Yordam.Kut(() => Yordam.Ol<KassaOynasi>(b, "oyna") != null);
         WebView2 web = Yordam.Ol<WebView2>(Yordam.Ol<KassaOynasi>(b, "oyna"), "web");
         Yordam.Kut(() => web.Controls[0].Text == "Kassa sahifasi");
+      });
+    }
+  
+    // Bizniki: the same scheme, port and host, with or without "www.", is the cashier's own site.
+    [Fact]
+    public void OzSaytQoidasi() {
+      Yordam.UI(delegate {
+        using (KassaOynasi oyna = new KassaOynasi("https://dokon.uz/panel/kassa")) {
+          MethodInfo bizniki = typeof(KassaOynasi).GetMethod("Bizniki", BindingFlags.Instance | BindingFlags.NonPublic);
+          Func<string, bool> sina = m => (bool)bizniki.Invoke(oyna, new object[] { m });
+          Assert.True(sina("https://WWW.Dokon.uz/savdo"));
+          Assert.True(sina("about:blank"));
+          Assert.False(sina("http://dokon.uz/panel/kassa"));
+          Assert.False(sina("https://dokon.uz:8443/panel/kassa"));
+          Assert.False(sina("https://boshqa.uz/dokon.uz"));
+          Assert.False(sina("panel/kassa"));
+        }
       });
     }
   }
