@@ -6,7 +6,6 @@
  */
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -82,7 +81,7 @@ namespace TORVOTRA.Tests {
     }
 
     // Answers the next modal window, a message box or a dialog, from inside its own message loop.
-    public static System.Windows.Forms.Timer Javob(Action<Form> ish) {
+    public static void Javob(Action<Form> ish) {
       System.Windows.Forms.Timer t = new System.Windows.Forms.Timer { Interval = 100 };
       t.Tick += delegate {
         Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Modal && x.Visible);
@@ -91,7 +90,6 @@ namespace TORVOTRA.Tests {
         ish(f);
       };
       t.Start();
-      return t;
     }
 
     public static T Ol<T>(object o, string maydon) {
@@ -102,8 +100,9 @@ namespace TORVOTRA.Tests {
   // A local web server for the cashier pages and the update files: a path answers with its bytes
   // or redirects, and any other path gets 404.
   sealed class Sahifa : IDisposable {
-    public readonly Dictionary<string, byte[]> Fayllar = new Dictionary<string, byte[]>();
-    public readonly Dictionary<string, string> Yonalishlar = new Dictionary<string, string>();
+    // Tests fill these while the listener thread reads them.
+    public readonly ConcurrentDictionary<string, byte[]> Fayllar = new ConcurrentDictionary<string, byte[]>();
+    public readonly ConcurrentDictionary<string, string> Yonalishlar = new ConcurrentDictionary<string, string>();
     public readonly string Manzil;
     private readonly HttpListener tinglovchi = new HttpListener();
 
