@@ -71,8 +71,8 @@ namespace TORVOTRA
         private string oldingiHolat = "";
         private string oldingiNomzodlar = "";
         /// <summary>
-        /// Empty means no refresh has run yet, so a switch record already present at startup is
-        /// never announced; after the first refresh it holds either a "vaqt" value or "-".
+        /// Empty means no status reply has arrived yet, so a switch record already present at
+        /// startup is never announced; after the first reply it holds either a "vaqt" value or "-".
         /// </summary>
         private string almashdi = "";
         /// <summary>
@@ -455,8 +455,8 @@ namespace TORVOTRA
         {
             Dictionary<string, object> alm = JsonReader.GetObject(holat, "almashdi");
             string vaqt = alm == null ? "" : JsonReader.Matn(alm, "vaqt");
-            // Announced only when the timestamp changes after an earlier refresh; "-" from a
-            // refresh with no record means a later first record is announced.
+            // Announced only when the timestamp changes after an earlier reply; "-" from a
+            // reply with no record means a later first record is announced.
             if (vaqt != "" && vaqt != almashdi && almashdi != "")
             {
                 Xabar("Yangi chek printeri ulandi", JsonReader.Matn(alm, "nom") + " (" + JsonReader.Matn(alm, "eni") + ") endi kassa printeri. Tekshirish uchun belgini bosib \"Sinov cheki\" ni tanlang.", ToolTipIcon.Info, "");
@@ -474,8 +474,8 @@ namespace TORVOTRA
                 Xabar("Chek dasturi javob bermayapti", "Cheklar chiqmasligi mumkin. Kompyuterni qayta yoqing yoki fleshkadagi tekshir.cmd ni bosing.", ToolTipIcon.Warning, "");
             }
 
-            // "-" marks a refresh that found no switch record.
-            almashdi = vaqt == "" ? "-" : vaqt;
+            // "-" marks a reply that held no switch record; refreshes before any reply keep it empty.
+            if (holat != null) almashdi = vaqt == "" ? "-" : vaqt;
 
             List<string> nom_lar = new List<string>();
             foreach (Dictionary<string, object> n in JsonReader.Royxat(holat, "nomzodlar")) nom_lar.Add(JsonReader.Matn(n, "nom"));
