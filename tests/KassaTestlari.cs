@@ -13,12 +13,12 @@ namespace TORVOTRA.Tests {
       string papka = Yordam.Papka();
       File.WriteAllText(Path.Combine(papka, "sozlama.txt"), "server=http://127.0.0.1:" + port + "/\n");
       Yordam.UI(delegate {
-        Sahifa sahifa = new Sahifa(port);
-        sahifa["/panel/kassa"] = "Kassa sahifasi";
+        using (Sahifa sahifa = new Sahifa(port))
         using (new ChekDasturi(papka, Yordam.ChekPort))
         using (Belgi b = new Belgi(false)) {
+          sahifa["/panel/kassa"] = "Kassa sahifasi";
           Yordam.Kut(() => Yordam.Ol<object>(b, "holat") != null);
-          try { ish(b, sahifa); } finally { sahifa.Dispose(); }
+          ish(b, sahifa);
         }
       });
     }
