@@ -25,7 +25,7 @@ namespace TORVOTRA.Tests {
       });
     }
 
-    // J2 and J3: the rows and icon for a connected printer, then its loss, then a new printer.
+    // The rows and icon for a connected printer, then its loss, then a new printer.
     [Fact]
     public void HolatMenyudaVaBalonlarda() {
       string papka = Yordam.Papka();
@@ -59,7 +59,7 @@ namespace TORVOTRA.Tests {
       });
     }
 
-    // J5: the receipt reaches the printer's file; a failure's text reaches the balloon.
+    // The receipt reaches the printer's file; a failure's text reaches the balloon.
     [Fact]
     public void SinovCheki() {
       string papka = Yordam.Papka(), printer = Path.Combine(papka, "XP-80");
@@ -82,7 +82,7 @@ namespace TORVOTRA.Tests {
       });
     }
 
-    // J6: no candidates gives a message; else the dialog's choice becomes the receipt printer.
+    // No candidates gives a message; else the dialog's choice becomes the receipt printer.
     [Fact]
     public void PrinterniAlmashtirish() {
       string papka = Yordam.Papka();

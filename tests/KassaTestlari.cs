@@ -23,7 +23,7 @@ namespace TORVOTRA.Tests {
       });
     }
 
-    // J4: the menu opens holat's server + /panel/kassa and keeps the window on that site.
+    // The menu opens holat's server + /panel/kassa and keeps the window on that site.
     [Fact]
     public void KassaOynasiOzSaytida() {
       // Only an https address is taken from kassa-manzil.txt.
@@ -64,7 +64,7 @@ namespace TORVOTRA.Tests {
       }
     }
 
-    // J1 within one process: a later launch's call wakes the running tray app.
+    // Within one process: a later launch's call wakes the running tray app.
     [Fact]
     public void ChaqiruvKassaniOchadi() {
       Dokon(delegate (Belgi b, Sahifa sahifa) {

@@ -37,7 +37,7 @@ namespace TORVOTRA.Tests {
       return Bajar("mono", "\"" + Path.Combine(Bin, "torvotra-o-rnat.exe") + "\" " + argumentlar, out chiqish);
     }
 
-    // J8: the package goes to a fresh folder, ornatish.ps1 gets the version, the folder is removed.
+    // The package goes to a fresh folder, ornatish.ps1 gets the version, the folder is removed.
     [Fact]
     public void Ornatish() {
       string chiqish;
@@ -50,7 +50,7 @@ namespace TORVOTRA.Tests {
       Assert.False(Directory.Exists(m.Groups[1].Value));
     }
 
-    // J9: ochirish.ps1 runs quietly, the uninstall entry goes, the exe and its folder go at restart.
+    // The uninstaller runs ochirish.ps1 quietly, the uninstall entry goes, the exe and its folder go at restart.
     [Fact]
     public void Ochirish() {
       const string royxat = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\TORVOTRA";

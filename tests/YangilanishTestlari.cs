@@ -18,7 +18,7 @@ namespace TORVOTRA.Tests {
       using (SHA256 h = SHA256.Create()) return BitConverter.ToString(h.ComputeHash(b)).Replace("-", "");
     }
 
-    // J7: a higher version is downloaded, checked, run with /S and then removed.
+    // A higher version is downloaded, checked, run with /S and then removed.
     [Fact]
     public void YangilanishOrnatiladi() {
       byte[] paket = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "torvotra-o-rnat.exe"));
