@@ -16,7 +16,6 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace TORVOTRA
@@ -135,9 +134,9 @@ namespace TORVOTRA
                 // Looks up NotifyIcon's non-public ShowContextMenu by reflection and invokes it,
                 // so a left click opens the same menu as a right click; if the lookup returns null
                 // the click does nothing.
-                System.Reflection.MethodInfo ko = typeof(NotifyIcon).GetMethod("ShowContextMenu",
-                    System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-                if (ko != null) ko.Invoke(belgi, null);
+                MethodInfo korsat = typeof(NotifyIcon).GetMethod("ShowContextMenu",
+                    BindingFlags.Instance | BindingFlags.NonPublic);
+                if (korsat != null) korsat.Invoke(belgi, null);
             };
 
             belgi.BalloonTipClicked += delegate
@@ -159,7 +158,7 @@ namespace TORVOTRA
 
             // Auto-reset event in the session's Local namespace, so each Set from another process
             // wakes the wait exactly once.
-            chaqiruv = new EventWaitHandle(false, EventResetMode.AutoReset, "Local\\TorvotraKassaOch");
+            chaqiruv = new EventWaitHandle(false, EventResetMode.AutoReset, KassaOynasi.CHAQIRUV);
             // The callback runs on a pool thread and is posted to the UI thread because KassaniOch
             // creates a form; timeout -1 waits forever and executeOnlyOnce false keeps the
             // registration alive after each signal.
@@ -181,19 +180,19 @@ namespace TORVOTRA
             // Raised before the work starts, so the next tick comes 30 minutes later whether this
             // check succeeds or fails.
             yangilanish.Interval = 1800000;
-            string o = null;
+            string fayl = null;
             try
             {
                 // Runs off the UI thread; a null result means there is nothing to install,
                 // otherwise it is a file path that gets started.
-                o = await Task.Run(delegate { return Yangilanish.Yukla(); });
-                if (o == null || (oyna != null && !oyna.IsDisposed)) return;
+                fayl = await Task.Run(delegate { return Yangilanish.Yukla(); });
+                if (fayl == null || (oyna != null && !oyna.IsDisposed)) return;
                 // Starts the file with "/S"; the "runas" verb asks for elevation and needs
                 // UseShellExecute set to true.
-                ProcessStartInfo nosozlovchi = new ProcessStartInfo(o, "/S");
-                nosozlovchi.UseShellExecute = true;
-                nosozlovchi.Verb = "runas";
-                using (Process process = Process.Start(nosozlovchi))
+                ProcessStartInfo ornatuvchi = new ProcessStartInfo(fayl, "/S");
+                ornatuvchi.UseShellExecute = true;
+                ornatuvchi.Verb = "runas";
+                using (Process process = Process.Start(ornatuvchi))
                 {
                     if (process == null) return;
                     Xabar("TORVOTRA yangilanmoqda", "O'rnatish tugagach kassa qayta ochiladi.", ToolTipIcon.Info, "");
@@ -211,7 +210,7 @@ namespace TORVOTRA
                 // The path is passed to Tozala whenever a download returned one, whether the
                 // install succeeded, failed or threw, and the flag is cleared so later ticks can
                 // run.
-                if (o != null) Yangilanish.Tozala(o);
+                if (fayl != null) Yangilanish.Tozala(fayl);
                 yangilanishTekshirilmoqda = false;
             }
         }
@@ -235,8 +234,8 @@ namespace TORVOTRA
                 }
             }
             catch (Exception) { }
-            string torvotra = JsonReader.Matn(holat, "server");
-            return (torvotra == "" ? "https://www.torvotra.com" : torvotra.TrimEnd('/')) + "/panel/kassa";
+            string server = JsonReader.Matn(holat, "server");
+            return (server == "" ? "https://www.torvotra.com" : server.TrimEnd('/')) + "/panel/kassa";
         }
 
         private static ToolStripMenuItem Qator()
@@ -274,24 +273,24 @@ namespace TORVOTRA
                     s.CopyTo(buf);
                     bayt = buf.ToArray();
                 }
-                // eng is the chosen entry index and en its width; en starts at int.MaxValue so the
-                // first wide-enough frame always qualifies.
-                int kadr = BitConverter.ToUInt16(bayt, 4), eng = -1, en = int.MaxValue;
-                for (int x = 0; x < kadr; x++)
+                // tanlangan is the chosen entry index and tanlanganEni its width; tanlanganEni
+                // starts at int.MaxValue so the first wide-enough frame always qualifies.
+                int soni = BitConverter.ToUInt16(bayt, 4), tanlangan = -1, tanlanganEni = int.MaxValue;
+                for (int x = 0; x < soni; x++)
                 {
-                    int bx = bayt[6 + 16 * x] == 0 ? 256 : bayt[6 + 16 * x];
-                    if (bx >= o && bx < en) { eng = x; en = bx; }
+                    int eni = bayt[6 + 16 * x] == 0 ? 256 : bayt[6 + 16 * x];
+                    if (eni >= o && eni < tanlanganEni) { tanlangan = x; tanlanganEni = eni; }
                 }
                 // Null when every frame is narrower than o; OgohBelgi then falls back to ToBitmap.
-                if (eng < 0) return null;
+                if (tanlangan < 0) return null;
                 // In each entry, offset +8 holds the byte size of the image data and +12 its
                 // position in the file.
-                int uz = BitConverter.ToInt32(bayt, 6 + 16 * eng + 8), ofs = BitConverter.ToInt32(bayt, 6 + 16 * eng + 12);
+                int uz = BitConverter.ToInt32(bayt, 6 + 16 * tanlangan + 8), ofs = BitConverter.ToInt32(bayt, 6 + 16 * tanlangan + 12);
                 // Kadrning o'zi PNG bo'lishi shart - aks holda kadr o'rniga dastlabki holat surahatni ko'rsatish
                 // uchun null qaytaramiz
                 if (bayt[ofs] != 0x89 || bayt[ofs + 1] != 0x50) return null;
                 // The stream covers only this frame's bytes.
-                using (Image kadr2 = Image.FromStream(new MemoryStream(bayt, ofs, uz)))
+                using (Image kadr = Image.FromStream(new MemoryStream(bayt, ofs, uz)))
                 {
                     // Redrawn at exactly o×o with bicubic sampling, so the badge is painted at the
                     // same width as the tray icon.
@@ -300,7 +299,7 @@ namespace TORVOTRA
                     {
                         g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                         g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
-                        g.DrawImage(kadr2, new Rectangle(0, 0, o, o));
+                        g.DrawImage(kadr, new Rectangle(0, 0, o, o));
                     }
                     return chiz;
                 }
@@ -323,8 +322,8 @@ namespace TORVOTRA
                 int o = (int)Math.Round(bitmap.Width * 0.6);
                 Rectangle r = new Rectangle(bitmap.Width - o, bitmap.Height - o, o - 1, o - 1);
                 using (Brush fon = new SolidBrush(Color.FromArgb(220, 38, 38))) grafika.FillEllipse(fon, r);
-                using (Pen cegara = new Pen(Color.White, Math.Max(1.0f, bitmap.Width / 16.0f)))
-                    grafika.DrawEllipse(cegara, r);
+                using (Pen chegara = new Pen(Color.White, Math.Max(1.0f, bitmap.Width / 16.0f)))
+                    grafika.DrawEllipse(chegara, r);
                 using (Font shrift = new Font("Segoe UI", o * 0.55f, FontStyle.Bold, GraphicsUnit.Pixel))
                 using (StringFormat markaz = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
                     grafika.DrawString("!", shrift, Brushes.White, new RectangleF(r.X, r.Y + 0.5f, r.Width, r.Height), markaz);
@@ -477,14 +476,14 @@ namespace TORVOTRA
             // "-" marks a reply that held no switch record; refreshes before any reply keep it empty.
             if (holat != null) almashdi = vaqt == "" ? "-" : vaqt;
 
-            List<string> nom_lar = new List<string>();
-            foreach (Dictionary<string, object> n in JsonReader.Royxat(holat, "nomzodlar")) nom_lar.Add(JsonReader.Matn(n, "nom"));
+            List<string> nomlar = new List<string>();
+            foreach (Dictionary<string, object> n in JsonReader.Royxat(holat, "nomzodlar")) nomlar.Add(JsonReader.Matn(n, "nom"));
             // The candidate names joined with "|" form a signature; the balloon appears only while
             // the printer is disconnected and the set differs from the last refresh, so the same
             // set is not repeated every 5 s.
-            string naqsha = String.Join("|", nom_lar.ToArray());
-            if (kalit == "uzildi" && nom_lar.Count > 0 && naqsha != oldingiNomzodlar)
-                Xabar("Boshqa chek printeri topildi", String.Join(", ", nom_lar.ToArray()) + ". Kassa printeri qilish uchun shu yerni bosing.", ToolTipIcon.Info, "tanla");
+            string naqsha = String.Join("|", nomlar.ToArray());
+            if (kalit == "uzildi" && nomlar.Count > 0 && naqsha != oldingiNomzodlar)
+                Xabar("Boshqa chek printeri topildi", String.Join(", ", nomlar.ToArray()) + ". Kassa printeri qilish uchun shu yerni bosing.", ToolTipIcon.Info, "tanla");
             oldingiNomzodlar = naqsha;
 
             // The waiting state is not stored, so it never erases the last real state.
@@ -583,15 +582,13 @@ namespace TORVOTRA
                     return;
                 }
 
-                TanlashOynasi oyna2 = new TanlashOynasi(nom, JsonReader.GetBool(joriy, "ulangan"), nomzodlar, asl);
-                using (oyna2)
+                using (TanlashOynasi tanlash = new TanlashOynasi(nom, JsonReader.GetBool(joriy, "ulangan"), nomzodlar, asl))
                 {
                     // Continues only on OK with a selected name.
-                    if (oyna2.ShowDialog() != DialogResult.OK || oyna2.Tanlangan == null) return;
-                    string tan = oyna2.Tanlangan;
+                    if (tanlash.ShowDialog() != DialogResult.OK || tanlash.Tanlangan == null) return;
                     // The chosen name is encoded with Dasturga.Satr into the body {"nom":...}, and
                     // the balloon shows the printer and eni from the reply.
-                    Buyruq("printer", "{\"nom\":" + Dasturga.Satr(tan) + "}", delegate(int k2, Dictionary<string, object> j2)
+                    Buyruq("printer", "{\"nom\":" + Dasturga.Satr(tanlash.Tanlangan) + "}", delegate(int k2, Dictionary<string, object> j2)
                     {
                         if (k2 == 200)
                             Xabar("Kassa printeri almashtirildi", JsonReader.Matn(j2, "printer") + " (" + JsonReader.Matn(j2, "eni") + "). Sinov cheki bilan tekshiring.", ToolTipIcon.Info, "");
