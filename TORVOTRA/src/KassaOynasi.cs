@@ -99,7 +99,6 @@ namespace TORVOTRA {
     }
 
     private async void Boshla() {
-      CoreWebView2 c = null;
       try {
         string pap = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                                    "TORVOTRA", "WebView2");
@@ -114,7 +113,7 @@ namespace TORVOTRA {
              "\n\n(" + ex.Message + ")");
         return;
       }
-      c = web.CoreWebView2;
+      CoreWebView2 c = web.CoreWebView2;
       c.Settings.AreDevToolsEnabled = false;
       c.Settings.IsStatusBarEnabled = false;
       c.Settings.IsGeneralAutofillEnabled = false;
@@ -168,10 +167,10 @@ namespace TORVOTRA {
     private static void Tashqariga(string manzil) {
       Uri u;
       if (!Uri.TryCreate(manzil, UriKind.Absolute, out u)) return;
-      string qobiq = u.Scheme.ToLowerInvariant();
+      string sxema = u.Scheme.ToLowerInvariant();
       // Any other scheme, or an address that is not absolute, is dropped silently, and errors from
       // starting it are swallowed.
-      if (qobiq != "https" && qobiq != "http" && qobiq != "mailto" && qobiq != "tel" && qobiq != "tg") return;
+      if (sxema != "https" && sxema != "http" && sxema != "mailto" && sxema != "tel" && sxema != "tg") return;
       try { Process.Start(u.AbsoluteUri); }
       catch (Exception) { }
     }

@@ -68,13 +68,13 @@ namespace TORVOTRA {
         using (Stream manba = javob.GetResponseStream())
         using (FileStream paket = new FileStream(yol, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None))
         using (SHA256 h = SHA256.Create()) {
-          byte[] tamponda = new byte[65536];
-          int son2;
-          while ((son2 = manba.Read(tamponda, 0, tamponda.Length)) != 0) {
+          byte[] bolak = new byte[65536];
+          int sh;
+          while ((sh = manba.Read(bolak, 0, bolak.Length)) != 0) {
             // The size is checked before each write, so the file never grows past the limit.
-            if (paket.Length + son2 > EngKattaPaket)
+            if (paket.Length + sh > EngKattaPaket)
               throw new InvalidDataException("Paket hajmi chegaradan oshdi.");
-            paket.Write(tamponda, 0, son2);
+            paket.Write(bolak, 0, sh);
           }
           paket.Position = 0;
           string bu = BitConverter.ToString(h.ComputeHash(paket)).Replace("-", "");
