@@ -146,15 +146,15 @@ namespace TORVOTRA
 
             // Reached whatever the script's exit code was; the registry entry is already gone, and
             // the false argument there makes a missing key no error.
-            string o_zim = Application.ExecutablePath;
-            if (File.Exists(o_zim))
+            string ozim = Application.ExecutablePath;
+            if (File.Exists(ozim))
             {
                 // A running executable cannot delete itself, so it is queued for deletion at
                 // restart; the return values are not checked.
-                MoveFileEx(o_zim, null, MOVEFILE_DELAY_UNTIL_REBOOT);
+                MoveFileEx(ozim, null, MOVEFILE_DELAY_UNTIL_REBOOT);
                 // Queued after the executable so the folder is handled once the file has been
                 // removed.
-                MoveFileEx(Path.GetDirectoryName(o_zim), null, MOVEFILE_DELAY_UNTIL_REBOOT);
+                MoveFileEx(Path.GetDirectoryName(ozim), null, MOVEFILE_DELAY_UNTIL_REBOOT);
             }
 
             if (!sukut)
@@ -170,20 +170,20 @@ namespace TORVOTRA
         {
             // The name must match the embedded resource exactly; the caller disposes the returned
             // stream.
-            var x = Assembly.GetExecutingAssembly().GetManifestResourceStream(nom);
-            if (x == null) throw new Exception("o'rnatuvchi buzilgan: ichida " + nom + " yo'q. Uni qayta yuklab oling.");
-            return x;
+            var oqim = Assembly.GetExecutingAssembly().GetManifestResourceStream(nom);
+            if (oqim == null) throw new Exception("o'rnatuvchi buzilgan: ichida " + nom + " yo'q. Uni qayta yuklab oling.");
+            return oqim;
         }
 
         // Faqat Administratorlar va SYSTEM kira oladigan vaqtinchalik papka.
         static string Papka()
         {
-            var nozik = new DirectorySecurity();
+            var huquqlar = new DirectorySecurity();
             // Turns off inheritance and discards inherited rules, so only the two rules added
             // below apply.
-            nozik.SetAccessRuleProtection(true, false);
+            huquqlar.SetAccessRuleProtection(true, false);
             foreach (var sid in new[] { WellKnownSidType.BuiltinAdministratorsSid, WellKnownSidType.LocalSystemSid })
-                nozik.AddAccessRule(new FileSystemAccessRule(
+                huquqlar.AddAccessRule(new FileSystemAccessRule(
                     new SecurityIdentifier(sid, null), FileSystemRights.FullControl,
                     InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                     PropagationFlags.None, AccessControlType.Allow));
@@ -191,7 +191,7 @@ namespace TORVOTRA
             // The GUID in "N" format is 32 hex digits with no hyphens, so every run gets a new
             // folder name.
             string p = Path.Combine(Path.GetTempPath(), "torvotra-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(p, nozik);
+            Directory.CreateDirectory(p, huquqlar);
             return p;
         }
 
@@ -201,7 +201,7 @@ namespace TORVOTRA
             // Uses the full path under the system directory instead of a PATH lookup.
             string ps = Path.Combine(Environment.SystemDirectory, @"WindowsPowerShell\v1.0\powershell.exe");
             // The script path is quoted; the extra arguments are appended exactly as given.
-            var fs = new ProcessStartInfo(ps,
+            var boshlash = new ProcessStartInfo(ps,
                 "-NoProfile -ExecutionPolicy Bypass -File \"" + skript + "\" " + qoshimcha)
             {
                 UseShellExecute = false,
@@ -209,7 +209,7 @@ namespace TORVOTRA
                 WorkingDirectory = papka
             };
             // Waits with no timeout for the script to exit; its exit code becomes the result.
-            using (Process p = Process.Start(fs))
+            using (Process p = Process.Start(boshlash))
             { p.WaitForExit(); return p.ExitCode; }
         }
     }
