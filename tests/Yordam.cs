@@ -22,12 +22,12 @@ namespace TORVOTRA.Tests {
   static class Yordam {
     public static readonly int ChekPort = BoshPort();
     public static readonly Sahifa Yangilanish = new Sahifa(BoshPort());
-    private static readonly BlockingCollection<Action> isler = new BlockingCollection<Action>();
+    private static readonly BlockingCollection<Action> ishlar = new BlockingCollection<Action>();
 
     static Yordam() {
       Environment.SetEnvironmentVariable("TORVOTRA_CHEK_PORT", ChekPort.ToString());
       Environment.SetEnvironmentVariable("TORVOTRA_YANGILANISH", Yangilanish.Manzil + "yuklab/");
-      Thread t = new Thread(delegate () { foreach (Action ish in isler.GetConsumingEnumerable()) ish(); });
+      Thread t = new Thread(delegate () { foreach (Action ish in ishlar.GetConsumingEnumerable()) ish(); });
       t.IsBackground = true;
       t.SetApartmentState(ApartmentState.STA);
       t.Start();
@@ -44,7 +44,7 @@ namespace TORVOTRA.Tests {
     public static void UI(Action ish) {
       Exception xato = null;
       using (ManualResetEvent tugadi = new ManualResetEvent(false)) {
-        isler.Add(delegate {
+        ishlar.Add(delegate {
           try { ish(); } catch (Exception ex) { xato = ex; }
           foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
           tugadi.Set();
