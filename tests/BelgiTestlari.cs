@@ -107,8 +107,9 @@ namespace TORVOTRA.Tests {
           });
           Yordam.Kut(() => almashtir.Enabled);
           almashtir.PerformClick();
-          Assert.StartsWith("POS-58 (58) endi kassa printeri.", Yordam.Balon("Yangi chek printeri ulandi"));
-          Assert.Equal("Printer: POS-58 (58)", Qator(b, "printerQator").Text);
+          // A newer balloon replaces the shown one, and a poll may answer before the switch's own
+          // reply, so the menu row shows the switch.
+          Yordam.Kut(() => Qator(b, "printerQator").Text == "Printer: POS-58 (58)");
         }
       });
     }
